@@ -295,12 +295,9 @@ namespace QUAREREX.MatchDB
 								continue;
 							}
 
-							// Seconds become hundredths, so "12.34" turns into 1234. A product
-							// with a fractional part, which floating-point rounding can give,
-							// would make uint.Parse throw.
-							string shootTime = (float.Parse((string)stageRow["ShootTime"], _shootTimeFormatInfo) * 100).ToString(_shootTimeFormatInfo);
-
-							uint top = uint.Parse(shootTime);
+							// Seconds become hundredths, so "12.34" turns into 1234; decimal keeps
+							// them exact.
+							uint top = Convert.ToUInt32(decimal.Parse((string)stageRow["ShootTime"], _shootTimeFormatInfo) * 100);
 
 							binaryWriter.Write(top);
 						}

@@ -1,3 +1,4 @@
+using System;
 using System.Data;
 using System.IO;
 using System.Linq;
@@ -20,6 +21,62 @@ namespace QUAREREX.MatchDB.Tests
 			string listing = Path.Combine(match.WinMss, "listing");
 			new Microsoft.Deployment.Compression.Cab.CabInfo(Path.Combine(match.WinMss, "WinMSS.cab")).Unpack(listing);
 			Assert.Equal(new[] { "ENROLLED.XML", "MEMBER.XML", "SCORE.XML", "STAGE.XML", "THEMATCH.XML" }, Directory.GetFiles(listing).Select(Path.GetFileName).OrderBy(name => name));
+		}
+
+		[Fact]
+		public void DownloadWritesTheTimerFileForTheSelectedStages()
+		{
+			var match = new TestMatch();
+
+			match.Open().Download(new byte[] { 1, 10 });
+
+			string path = Path.Combine(match.Ced, "in" + DateTime.Now.ToString("ddMMyy") + ".inb");
+			byte[] file = File.ReadAllBytes(path);
+			Assert.Equal(2611972, file.Length);
+			Assert.Equal(7u, BitConverter.ToUInt32(file, 0));
+			Assert.Equal("SPRING C", System.Text.Encoding.Unicode.GetString(file, 50944, 16));
+			Assert.Equal(2, BitConverter.ToUInt16(file, 50966));
+			Assert.Equal(3, BitConverter.ToUInt16(file, 50968));
+			// Stages 1, 2 and 10 in that order; stage 2 is not selected.
+			Assert.Equal(new ushort[] { 100, 0, 60, 20, 0, 0 }, new[] { 50970, 50972, 50974, 51090, 51092, 51094 }.Select(at => BitConverter.ToUInt16(file, at)));
+			// Competitor 3 comes first; competitor 12's time of 8.02 on stage 1 is recorded.
+			int first = 51456, second = first + 1536;
+			Assert.Equal(new ushort[] { 3, 12 }, new[] { first + 44, second + 44 }.Select(at => BitConverter.ToUInt16(file, at)));
+			Assert.Equal(0ul, BitConverter.ToUInt64(file, first + 50));
+			Assert.Equal(1ul, BitConverter.ToUInt64(file, second + 50));
+			Assert.Equal(802u, BitConverter.ToUInt32(file, second + 178));
+			Assert.Equal((uint)file.Skip(4).Take(file.Length - 8).Sum(b => (long)b), BitConverter.ToUInt32(file, file.Length - 4));
+		}
+
+		[Fact]
+		public void DownloadRefusesBadInput()
+		{
+			var match = new TestMatch();
+			Assert.Equal("No stages selected", Assert.Throws<Exception>(() => match.Open().Download(new byte[0])).Message);
+
+			match = new TestMatch();
+			match.Enrolled.Clear();
+			// With no row at all DataSet infers no table, so an inline schema declares the empty one.
+			match.EnrolledSchema = "<xs:schema xmlns:xs='http://www.w3.org/2001/XMLSchema' xmlns:msdata='urn:schemas-microsoft-com:xml-msdata'><xs:element name='xml' msdata:IsDataSet='true'><xs:complexType><xs:choice maxOccurs='unbounded'><xs:element name='row'><xs:complexType><xs:attribute name='MemberId'/></xs:complexType></xs:element></xs:choice></xs:complexType></xs:element></xs:schema>";
+			Assert.Equal("No players found", Assert.Throws<Exception>(() => match.Open().Download(new byte[] { 1 })).Message);
+
+			match = new TestMatch();
+			for (int stageId = 11; stageId <= 68; stageId++)
+			{
+				match.Stages.Add(string.Format("MatchId='7' StageId='{0}'", stageId));
+			}
+			Assert.Equal("Too many stages found. 60 is the limit", Assert.Throws<Exception>(() => match.Open().Download(new byte[] { 1 })).Message);
+
+			match = new TestMatch();
+			for (int stageId = 11; stageId <= 16; stageId++)
+			{
+				match.Stages.Add(string.Format("MatchId='7' StageId='{0}'", stageId));
+			}
+			for (int memberId = 100; memberId < 899; memberId++)
+			{
+				match.Enrolled.Add(string.Format("MatchId='7' MemberId='{0}'", memberId));
+			}
+			Assert.Equal("Too many players found for the number of stages", Assert.Throws<Exception>(() => match.Open().Download(new byte[] { 1 })).Message);
 		}
 	}
 }

@@ -34,6 +34,8 @@ namespace QUAREREX.MatchDB.Tests
 			Score(3, 2, "0"), Score(3, 10, "0"), Score(3, 1, "0"),
 		};
 
+		public string EnrolledSchema = "";
+
 		public readonly string WinMss;
 		public readonly string Ced;
 
@@ -57,17 +59,17 @@ namespace QUAREREX.MatchDB.Tests
 			Write(files, "THEMATCH.XML", Matches);
 			Write(files, "STAGE.XML", Stages);
 			Write(files, "MEMBER.XML", Members);
-			Write(files, "ENROLLED.XML", Enrolled);
+			Write(files, "ENROLLED.XML", Enrolled, EnrolledSchema);
 			Write(files, "SCORE.XML", Scores);
 			new CabInfo(Path.Combine(WinMss, "WinMSS.cab")).PackFiles(null, files, null);
 			files.ForEach(File.Delete);
 			return new DataHandler(WinMss, Ced);
 		}
 
-		private void Write(List<string> files, string name, List<string> rows)
+		private void Write(List<string> files, string name, List<string> rows, string schema = "")
 		{
 			string path = Path.Combine(WinMss, name);
-			File.WriteAllText(path, "<xml xmlns:s='uuid:BDC6E3F0-6DA3-11d1-A2A3-00AA00C14882' xmlns:dt='uuid:C2F41010-65B3-11d1-A29F-00AA00C14882' xmlns:rs='urn:schemas-microsoft-com:rowset' xmlns:z='#RowsetSchema'><rs:data>"
+			File.WriteAllText(path, "<xml xmlns:s='uuid:BDC6E3F0-6DA3-11d1-A2A3-00AA00C14882' xmlns:dt='uuid:C2F41010-65B3-11d1-A29F-00AA00C14882' xmlns:rs='urn:schemas-microsoft-com:rowset' xmlns:z='#RowsetSchema'>" + schema + "<rs:data>"
 				+ string.Concat(rows.ConvertAll(row => "<z:row " + row + "/>")) + "</rs:data></xml>");
 			files.Add(path);
 		}
