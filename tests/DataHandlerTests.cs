@@ -78,5 +78,55 @@ namespace QUAREREX.MatchDB.Tests
 			}
 			Assert.Equal("Too many players found for the number of stages", Assert.Throws<Exception>(() => match.Open().Download(new byte[] { 1 })).Message);
 		}
+
+		[Fact]
+		public void UploadTakesTheFlaggedStagesAndSavesTheDatabase()
+		{
+			var match = new TestMatch();
+			match.Open().Download(new byte[] { 1, 2, 10 });
+			string path = Directory.GetFiles(match.Ced).Single();
+			byte[] file = File.ReadAllBytes(path);
+			// As the timer would: competitor 3 shot stage 2 (bit 1), and a time for stage 10 stays
+			// unflagged; competitor 12 is disqualified and flags stage 1, which already has a time.
+			int first = 51456, second = first + 1536;
+			BitConverter.GetBytes(2ul).CopyTo(file, first + 50);
+			BitConverter.GetBytes(1250u).CopyTo(file, first + 178 + 4);
+			BitConverter.GetBytes(900u).CopyTo(file, first + 178 + 8);
+			foreach (var hits in new[] { new[] { 418, 10 }, new[] { 538, 2 }, new[] { 658, 1 }, new[] { 778, 1 } })
+			{
+				BitConverter.GetBytes((ushort)hits[1]).CopyTo(file, first + hits[0] + 2);
+			}
+			BitConverter.GetBytes((ushort)1).CopyTo(file, second + 48);
+			BitConverter.GetBytes(1ul).CopyTo(file, second + 50);
+			BitConverter.GetBytes(999u).CopyTo(file, second + 178);
+			File.WriteAllBytes(path, file);
+
+			new DataHandler(match.WinMss, match.Ced).Upload(Path.GetFileName(path));
+
+			var repository = new Repository(match.WinMss);
+			DataRow shot = repository.Scores.Select("MemberId = '3' AND StageId = '2'")[0];
+			Assert.Equal(new[] { "12.5", "10", "47", "3.76" }, new[] { "ShootTime", "ScoreA", "FinalScore", "HitFactor" }.Select(column => (string)shot[column]));
+			Assert.Equal("8.02", repository.Scores.Select("MemberId = '12' AND StageId = '1'")[0]["ShootTime"]);
+			DataRow unflagged = repository.Scores.Select("MemberId = '3' AND StageId = '10'")[0];
+			Assert.Equal(new[] { "0", "2026-06-14T00:00:00" }, new[] { "ShootTime", "LastModify" }.Select(column => (string)unflagged[column]));
+			Assert.Equal(new[] { "False", "True" }, repository.Enrolled.Select("", "PK_MemberId").Select(row => (string)row["IsDisq"]));
+		}
+
+		[Fact]
+		public void UploadRefusesBadFiles()
+		{
+			var match = new TestMatch();
+			DataHandler dataHandler = match.Open();
+			Assert.Equal("The export file does not exist", Assert.Throws<Exception>(() => dataHandler.Upload("in010100.inb")).Message);
+
+			string path = Path.Combine(match.Ced, "short.inb");
+			File.WriteAllBytes(path, new byte[100]);
+			Assert.Equal("The export file is not formatted correctly", Assert.Throws<Exception>(() => dataHandler.Upload("short.inb")).Message);
+
+			byte[] file = new byte[2611972];
+			BitConverter.GetBytes(8u).CopyTo(file, 0);
+			File.WriteAllBytes(path, file);
+			Assert.Equal("Match does not exist in database", Assert.Throws<Exception>(() => dataHandler.Upload("short.inb")).Message);
+		}
 	}
 }
