@@ -135,13 +135,17 @@ namespace QUAREREX.MatchDB
 			File.Delete(Path.Combine(_winSmsDirectoryPath, "SCORE.XML"));
 
 			// The PK_ columns are removed first so the export loop does not write them out as
-			// attributes. After this call the sorted Select calls that use them would fail.
+			// attributes, and added again afterwards for the sorted Select calls that use them.
 			RemoveKeyFieldFromStringField(_enrolledDataSet.Tables["row"], "MemberId");
 			RemoveKeyFieldFromStringField(_stagesDataSet.Tables["row"], "StageId");
 			RemoveKeyFieldFromStringField(_scoresDataSet.Tables["row"], "StageId");
 
 			ExportTableToXmlFile(_enrolledDataSet, "ENROLLED.XML");
 			ExportTableToXmlFile(_scoresDataSet, "SCORE.XML");
+
+			AddKeyFieldFromStringField(_enrolledDataSet.Tables["row"], "MemberId");
+			AddKeyFieldFromStringField(_stagesDataSet.Tables["row"], "StageId");
+			AddKeyFieldFromStringField(_scoresDataSet.Tables["row"], "StageId");
 			
 			PackCabFile();
 		}

@@ -101,7 +101,10 @@ namespace QUAREREX.MatchDB.Tests
 			BitConverter.GetBytes(999u).CopyTo(file, second + 178);
 			File.WriteAllBytes(path, file);
 
-			new DataHandler(match.WinMss, match.Ced).Upload(Path.GetFileName(path));
+			DataHandler dataHandler = new DataHandler(match.WinMss, match.Ced);
+			dataHandler.Upload(Path.GetFileName(path));
+			// A second save on the same handler changes nothing that the first one saved.
+			dataHandler.Upload(Path.GetFileName(path));
 
 			var repository = new Repository(match.WinMss);
 			DataRow shot = repository.Scores.Select("MemberId = '3' AND StageId = '2'")[0];
