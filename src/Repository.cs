@@ -12,7 +12,7 @@ namespace QUAREREX.MatchDB
 		#region variables
 
 		//Path to the WinMSS Xml files from where they are imported and exported
-		private string _winSmsDirectoryPath;
+		private string _winMssDirectoryPath;
 
 		//An ADO.NET DataSet containing the Enrolled data
 		private DataSet _enrolledDataSet;
@@ -27,9 +27,9 @@ namespace QUAREREX.MatchDB
 
 		#endregion
 
-		public Repository(string winSmsDirectoryPath)
+		public Repository(string winMssDirectoryPath)
 		{
-			_winSmsDirectoryPath = winSmsDirectoryPath;
+			_winMssDirectoryPath = winMssDirectoryPath;
 
 			// The cabinet is extracted so the XML files can be read, then repacked straight away,
 			// which deletes the loose XML files from the directory again.
@@ -104,7 +104,7 @@ namespace QUAREREX.MatchDB
 		private DataSet ReadDataSetFromXmlFile(string xmlFileName)
 		{
 			DataSet dataSet = new DataSet();
-			dataSet.ReadXml(Path.Combine(_winSmsDirectoryPath, xmlFileName));
+			dataSet.ReadXml(Path.Combine(_winMssDirectoryPath, xmlFileName));
 			return dataSet;
 		}
 
@@ -131,8 +131,8 @@ namespace QUAREREX.MatchDB
 			// from the extracted cabinet.
 			UnpackCabFile();
 
-			File.Delete(Path.Combine(_winSmsDirectoryPath, "ENROLLED.XML"));
-			File.Delete(Path.Combine(_winSmsDirectoryPath, "SCORE.XML"));
+			File.Delete(Path.Combine(_winMssDirectoryPath, "ENROLLED.XML"));
+			File.Delete(Path.Combine(_winMssDirectoryPath, "SCORE.XML"));
 
 			// The PK_ columns are removed first so the export loop does not write them out as
 			// attributes, and added again afterwards for the sorted Select calls that use them.
@@ -188,7 +188,7 @@ namespace QUAREREX.MatchDB
 				data.AppendChild(element);
 			}
 
-			string outputFileName = Path.Combine(_winSmsDirectoryPath, fileName);
+			string outputFileName = Path.Combine(_winMssDirectoryPath, fileName);
 			File.Delete(outputFileName);
 			//save out the result
 			doc.Save(outputFileName);
@@ -196,9 +196,9 @@ namespace QUAREREX.MatchDB
 
 		private void UnpackCabFile()
 		{
-			string cabFilePath = Path.Combine(_winSmsDirectoryPath, "WinMSS.cab");
+			string cabFilePath = Path.Combine(_winMssDirectoryPath, "WinMSS.cab");
 			CabInfo cabInfo = new CabInfo(cabFilePath);
-			cabInfo.Unpack(_winSmsDirectoryPath);
+			cabInfo.Unpack(_winMssDirectoryPath);
 		}
 
 		/// <summary>
@@ -207,10 +207,10 @@ namespace QUAREREX.MatchDB
 		/// </summary>
 		private void PackCabFile()
 		{
-			CabInfo cabInfo = new CabInfo(Path.Combine(_winSmsDirectoryPath, "WinMSS.cab"));
+			CabInfo cabInfo = new CabInfo(Path.Combine(_winMssDirectoryPath, "WinMSS.cab"));
 
 			List<string> fileList = new List<string>();
-			string[] files = Directory.GetFiles(_winSmsDirectoryPath, "*.XML", SearchOption.TopDirectoryOnly);
+			string[] files = Directory.GetFiles(_winMssDirectoryPath, "*.XML", SearchOption.TopDirectoryOnly);
 			foreach (string file in files)
 			{
 				fileList.Add(file);
