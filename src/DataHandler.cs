@@ -19,13 +19,13 @@ namespace QUAREREX.MatchDB
 		/// Fixed size of the timer file; Upload rejects any other length. Download writes the same
 		/// number into the header.
 		/// </summary>
-		private const long ExportFileLenght = 2611972;
+		private const long ExportFileLength = 2611972;
 		/// <summary>
 		/// Upload seeks here to the prompt match id of the first competitor. A competitor block
 		/// starts at 51456, and this is 44 bytes in, after two 18-byte names, division, category,
 		/// power factor and squad.
 		/// </summary>
-		private const int ExportDataOffsetLenght = 51500;
+		private const int ExportDataOffset = 51500;
 
 		//Path to the CED 7000 Pro database files from where they are imported and exported
 		private string _ced7000ProDirectoryPath;
@@ -134,8 +134,7 @@ namespace QUAREREX.MatchDB
 					int matchId = int.Parse((string)_repository.Match.Rows[0]["MatchId"]);
 					binaryWriter.Write(Convert.ToUInt32(matchId)); //0-3
 					binaryWriter.Write(Convert.ToUInt32(0)); //4-7
-					// The file length, the same value as ExportFileLenght.
-					binaryWriter.Write(Convert.ToUInt32(2611972)); //8-11
+					binaryWriter.Write(Convert.ToUInt32(ExportFileLength)); //8-11
 
 					//12-255 Padding
 					binaryWriter.Write(new byte[244]);
@@ -525,7 +524,7 @@ namespace QUAREREX.MatchDB
 			{
 				throw new Exception("The export file does not exist");
 			}
-			if (new FileInfo(filePath).Length != ExportFileLenght)
+			if (new FileInfo(filePath).Length != ExportFileLength)
 			{
 				throw new Exception("The export file is not formatted correctly");
 			}
@@ -543,7 +542,7 @@ namespace QUAREREX.MatchDB
 					}
 
 					//Offset to first player.
-					fs.Seek(ExportDataOffsetLenght, SeekOrigin.Begin);
+					fs.Seek(ExportDataOffset, SeekOrigin.Begin);
 
 					#region local variables
 
