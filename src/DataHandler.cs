@@ -207,7 +207,6 @@ namespace QUAREREX.MatchDB
 					foreach (DataRow stageRow in stageRowArray)
 					{
 						byte stageId = byte.Parse((string)stageRow["StageId"]);
-						short.Parse((string)stageRow["MaxPoints"]);
 						byte targetsVanish = byte.Parse((string)stageRow["TrgtVanish"]);
 						if (Array.IndexOf<byte>(stageIdArray, stageId) == -1 || targetsVanish == 0)
 						{
@@ -243,7 +242,7 @@ namespace QUAREREX.MatchDB
 						// match category
 						binaryWriter.Write(MapCategory(byte.Parse((string)enrolledRow["CatId"])));
 						// whether competitor is major
-						binaryWriter.Write(ushort.Parse(bool.Parse((string)enrolledRow["MajorPF"]) ? "0" : "1"));
+						binaryWriter.Write((ushort)(bool.Parse((string)enrolledRow["MajorPF"]) ? 0 : 1));
 						// the shooters squad number
 						binaryWriter.Write(ushort.Parse((string)enrolledRow["SquadId"]));
 						// prematch Id
@@ -251,7 +250,7 @@ namespace QUAREREX.MatchDB
 						// unused
 						binaryWriter.Write((ushort)0);
 						// IsDisqualified
-						binaryWriter.Write(ushort.Parse(bool.Parse((string)enrolledRow["IsDisq"]) ? "1" : "0"));
+						binaryWriter.Write((ushort)(bool.Parse((string)enrolledRow["IsDisq"]) ? 1 : 0));
 
 						DataRow[] scoreRowArray = _repository.Scores.Select(string.Format("MemberId = '{0}'", memberId.ToString()), "PK_StageId");
 
@@ -296,9 +295,7 @@ namespace QUAREREX.MatchDB
 
 							// Seconds become hundredths, so "12.34" turns into 1234; decimal keeps
 							// them exact.
-							uint top = Convert.ToUInt32(decimal.Parse((string)stageRow["ShootTime"], _shootTimeFormatInfo) * 100);
-
-							binaryWriter.Write(top);
+							binaryWriter.Write(Convert.ToUInt32(decimal.Parse((string)stageRow["ShootTime"], _shootTimeFormatInfo) * 100));
 						}
 						if (recordedStageCount < 60)
 						{
@@ -503,7 +500,7 @@ namespace QUAREREX.MatchDB
 
 		private byte[] StringToAscii(string stringToConvert)
 		{
-			return Encoding.Convert(_unicode, _unicode, _unicode.GetBytes(RegexReplace(stringToConvert.ToUpper())));
+			return _unicode.GetBytes(RegexReplace(stringToConvert.ToUpper()));
 		}
 
 		/// <summary>
