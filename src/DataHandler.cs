@@ -143,7 +143,7 @@ namespace QUAREREX.MatchDB
 					binaryWriter.Write(new byte[50688]);
 
 					//Match name - 50944
-					binaryWriter.Write(StringToAscii((string)_repository.Match.Rows[0]["MatchName"], 16));
+					binaryWriter.Write(StringToUnicode((string)_repository.Match.Rows[0]["MatchName"], 16));
 
 					//Match name terminator - 50960
 					binaryWriter.Write((ushort)0);
@@ -231,10 +231,10 @@ namespace QUAREREX.MatchDB
 						int memberId = int.Parse((string)enrolledRow["MemberId"]);
 						DataRow memberRow = _repository.Members.Select(string.Format("MemberId = '{0}'", memberId.ToString()))[0];
 
-						binaryWriter.Write(StringToAscii((string)memberRow["FirstName"], 16));
+						binaryWriter.Write(StringToUnicode((string)memberRow["FirstName"], 16));
 						// first name terminator
 						binaryWriter.Write((ushort)0);
-						binaryWriter.Write(StringToAscii((string)memberRow["LastName"], 16));
+						binaryWriter.Write(StringToUnicode((string)memberRow["LastName"], 16));
 						// last name terminator
 						binaryWriter.Write((ushort)0);
 						// match division
@@ -491,14 +491,14 @@ namespace QUAREREX.MatchDB
 		/// The text is cut or zero-padded to the given byte length. Encoding.Unicode uses 2 bytes
 		/// per character, so 16 bytes hold 8 characters.
 		/// </summary>
-		private byte[] StringToAscii(string stringToConvert, int size)
+		private byte[] StringToUnicode(string stringToConvert, int size)
 		{
-			byte[] output = StringToAscii(stringToConvert);
+			byte[] output = StringToUnicode(stringToConvert);
 			Array.Resize(ref output, size);
 			return output;
 		}
 
-		private byte[] StringToAscii(string stringToConvert)
+		private byte[] StringToUnicode(string stringToConvert)
 		{
 			return _unicode.GetBytes(RegexReplace(stringToConvert.ToUpper()));
 		}
@@ -564,7 +564,7 @@ namespace QUAREREX.MatchDB
 						// 8-byte recorded-stage mask.
 						fs.Seek(2, SeekOrigin.Current);
 						short isDisq = Convert.ToInt16(binaryReader.ReadUInt16());
-						BitArray bitArray = new BitArray(binaryReader.ReadBytes(8));
+						BitArray recordedStages = new BitArray(binaryReader.ReadBytes(8));
 
 						DataRow[] scoreRowArray = _repository.Scores.Select(string.Format("MemberId = '{0}'", memberId.ToString()), "PK_StageId");
 
@@ -577,14 +577,14 @@ namespace QUAREREX.MatchDB
 						{
 
 							uint shootTime = binaryReader.ReadUInt32();
-							if (bitArray.Get(i) && (string)scoreRowArray[i]["ShootTime"] == "0")
+							if (recordedStages.Get(i) && (string)scoreRowArray[i]["ShootTime"] == "0")
 							{
 								scoreRowArray[i]["ShootTime"] = (shootTime / 100d).ToString(_shootTimeFormatInfo);
 								scoreRowArray[i]["LastModify"] = DateTime.Now.ToString("s");
 							}
 							else
 							{
-								bitArray.Set(i, false);
+								recordedStages.Set(i, false);
 							}
 						}
 						
@@ -595,7 +595,7 @@ namespace QUAREREX.MatchDB
 						for (int i = 0; i < stageCount; i++)
 						{
 							ushort scoreA = binaryReader.ReadUInt16();
-							if (bitArray.Get(i))
+							if (recordedStages.Get(i))
 							{
 								scoreRowArray[i]["ScoreA"] = scoreA.ToString();
 							}
@@ -606,7 +606,7 @@ namespace QUAREREX.MatchDB
 						for (int i = 0; i < stageCount; i++)
 						{
 							ushort scoreC = binaryReader.ReadUInt16();
-							if (bitArray.Get(i))
+							if (recordedStages.Get(i))
 							{
 								scoreRowArray[i]["ScoreC"] = scoreC.ToString();
 							}
@@ -617,7 +617,7 @@ namespace QUAREREX.MatchDB
 						for (int i = 0; i < stageCount; i++)
 						{
 							ushort scoreD = binaryReader.ReadUInt16();
-							if (bitArray.Get(i))
+							if (recordedStages.Get(i))
 							{
 								scoreRowArray[i]["ScoreD"] = scoreD.ToString();
 							}
@@ -628,7 +628,7 @@ namespace QUAREREX.MatchDB
 						for (int i = 0; i < stageCount; i++)
 						{
 							ushort miss = binaryReader.ReadUInt16();
-							if (bitArray.Get(i))
+							if (recordedStages.Get(i))
 							{
 								scoreRowArray[i]["Misses"] = miss.ToString();
 							}
@@ -639,7 +639,7 @@ namespace QUAREREX.MatchDB
 						for (int i = 0; i < stageCount; i++)
 						{
 							ushort penalty = binaryReader.ReadUInt16();
-							if (bitArray.Get(i))
+							if (recordedStages.Get(i))
 							{
 								scoreRowArray[i]["Penalties"] = penalty.ToString();
 							}
@@ -690,11 +690,11 @@ namespace QUAREREX.MatchDB
 		/// and 1 otherwise. Each miss or penalty takes off 10. For example, major with 10 A, 2 C
 		/// and 1 miss gives 50 + 8 - 10 = 48.
 		/// </summary>
-		private int CalculateScore(int scoreA, int scoreC, int scoreD, int scoreM, int scoreP, bool factor)
+		private int CalculateScore(int scoreA, int scoreC, int scoreD, int scoreM, int scoreP, bool majorPowerFactor)
 		{
 			int score = (scoreA * 5);
-			score += (scoreC * ((factor) ? 4 : 3));
-			score += (scoreD * ((factor) ? 2 : 1));
+			score += (scoreC * ((majorPowerFactor) ? 4 : 3));
+			score += (scoreD * ((majorPowerFactor) ? 2 : 1));
 			score -= ((scoreM + scoreP) * 10);
 
 			return score;
