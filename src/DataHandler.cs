@@ -36,8 +36,8 @@ namespace QUAREREX.MatchDB
 		//Encoding used when converting strings
 		readonly Encoding _unicode = Encoding.Unicode;
 
-		private NumberFormatInfo _shootTimeFormatInfo = new NumberFormatInfo();
-		private NumberFormatInfo _hitFactorFormatInfo = new NumberFormatInfo();
+		private NumberFormatInfo _shootTimeFormatInfo;
+		private NumberFormatInfo _hitFactorFormatInfo;
 
 		#endregion
 
