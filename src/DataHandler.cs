@@ -21,7 +21,7 @@ namespace QUAREREX.MatchDB
 		/// </summary>
 		private const long ExportFileLength = 2611972;
 		/// <summary>
-		/// Upload seeks here to the prompt match id of the first competitor. A competitor block
+		/// Upload seeks here to the prematch id of the first competitor. A competitor block
 		/// starts at 51456, and this is 44 bytes in, after two 18-byte names, division, category,
 		/// power factor and squad.
 		/// </summary>
